@@ -1,0 +1,33 @@
+namespace ExperimentResults
+{
+    using System.Globalization;
+    using System.IO;
+
+    public class TrayDirSorter : DirSorter
+    {
+        /// <summary>
+        /// Create new instace of DirSorter.
+        /// </summary>
+        /// <param name="folderToSearch">Path to start sorting</param>
+        public TrayDirSorter(string folderToSearch) : base(folderToSearch)
+        {
+            Sort(NameChecker);
+        }
+        // Проверка на удовлетворение критерию сортировки.
+        private bool NameChecker(DirectoryInfo dirInfo)
+        {
+            int result;
+            try
+            {
+                result = int.Parse(dirInfo.Name, CultureInfo.InvariantCulture);
+
+                return true;
+            }
+            catch (System.Exception)
+            {
+                return false;
+            }
+        }
+
+    }
+}
