@@ -2,7 +2,6 @@ using System;
 using System.ServiceModel;  
 using System.ServiceModel.Channels;  
 using System.ServiceModel.Description;  
-using System.ServiceModel.Configuration;  
 
 namespace MelbeVex
 {  

@@ -1,3 +1,4 @@
+using System.IO;  
 using System.ServiceModel;  
 
 namespace MelbeVex
@@ -10,6 +11,20 @@ namespace MelbeVex
         [MessageHeader(MustUnderstand = true)]
         public string FileAdress;
     }      
+
+    /**
+     *  Файл, передаваемый потоком: имя и длина в заголовках, содержимое в теле сообщения.
+     */
+    [MessageContract]
+    public class FileData
+    {
+        [MessageHeader]
+        public string FileName;
+        [MessageHeader]
+        public long Length;
+        [MessageBodyMember]
+        public Stream FileByteStream;
+    }
 
     /**
      *  Класс описывает отсылаемый клиенту результат загрузки файла на сервер.

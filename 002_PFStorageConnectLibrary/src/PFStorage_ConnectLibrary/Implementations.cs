@@ -36,12 +36,12 @@ namespace MelbeVex
                 Directory.CreateDirectory(saveFileAdress);
             }
 
-            if (File.Exists(copyTo + "\\" + request.FileName))
+            if (File.Exists(Path.Combine(copyTo, request.FileName)))
             {
-                File.Delete(copyTo + "\\" + request.FileName);
+                File.Delete(Path.Combine(copyTo, request.FileName));
             }
 
-            using (FileStream fs = new FileStream(copyTo + "\\" + request.FileName, FileMode.Create, FileAccess.Write))
+            using (FileStream fs = new FileStream(Path.Combine(copyTo, request.FileName), FileMode.Create, FileAccess.Write))
             {
                 int bufferSize = 64 * 1024;
                 byte[] buffer = new byte[bufferSize];
@@ -62,7 +62,7 @@ namespace MelbeVex
         public string UploadFile(string filePath, Action<int> progress)
         {
             string tmpFilePath = filePath;
-            string fileName = tmpFilePath.Remove(0, tmpFilePath.LastIndexOf('\\') + 1);
+            string fileName = Path.GetFileName(tmpFilePath);
             using (FileStream fileStream = new FileStream(tmpFilePath, FileMode.Open, FileAccess.Read))
             {
                 using (StreamWithProgress stream = new StreamWithProgress(fileStream, progress))
@@ -90,7 +90,7 @@ namespace MelbeVex
         public string UploadFile(string filePath)
         {
             string tmpFilePath = filePath;
-            string fileName = tmpFilePath.Remove(0, tmpFilePath.LastIndexOf('\\') + 1);
+            string fileName = Path.GetFileName(tmpFilePath);
             using (FileStream fileStream = new FileStream(tmpFilePath, FileMode.Open, FileAccess.Read))
             {
                 FileInfo fileInfo = new FileInfo(filePath);
