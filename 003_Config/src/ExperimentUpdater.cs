@@ -74,7 +74,7 @@ namespace IxneRix
 
                 if(LAppMode.GuiMode == GuiMode.User)
                 {
-                    Console.SetWindowSize(100, 50);
+                    if (OperatingSystem.IsWindows()) Console.SetWindowSize(100, 50);
                     Console.WriteLine("To start press any key");
                     Console.ReadLine();
                     Console.Clear();
@@ -270,7 +270,7 @@ namespace IxneRix
                 {
                     if (LLHdReportyExperimentu.Count > 0)
                     {
-                        string LSzReportFileName = REPORT_DIR + "\\job-report--" + DateTime.Now.ToString("yyyy-MM-dd--HH-mm-ss") + ".log";
+                        string LSzReportFileName = Path.Combine(REPORT_DIR, "job-report--" + DateTime.Now.ToString("yyyy-MM-dd--HH-mm-ss") + ".log");
                         var LHdReport = new HeadReportItem("UPDATE ERRORS", LLHdReportyExperimentu);
                         CreateReport(LHdReport, LSzReportFileName, LDb);
 
@@ -391,7 +391,7 @@ namespace IxneRix
             LStbErrorReport.AppendLine();
             LStbErrorReport.AppendLine(string.Format("Exception: {0}", excp));
             Directory.CreateDirectory("err-reports");
-            string LSzErrReport = "err-reports\\err-report--" + LDtNow.ToString("yyyy-MM-dd--HH-mm-ss") + ".log";
+            string LSzErrReport = Path.Combine("err-reports", "err-report--" + LDtNow.ToString("yyyy-MM-dd--HH-mm-ss") + ".log");
             File.WriteAllText(LSzErrReport, LStbErrorReport.ToString());
 
         }
