@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using MelbeVex;
 using Xunit;
 
@@ -58,7 +59,7 @@ namespace LabData.Tests
         }
 
         [Fact]
-        public void UploadsWithProgress()
+        public async Task UploadsWithProgress()
         {
             FileStorage storage = new FileStorage(new Connector().Connect(Server.Url));
             string file = WriteFile("progress.bin", 200000);
@@ -74,7 +75,7 @@ namespace LabData.Tests
             Assert.Equal(percents.OrderBy(p => p), percents);
 
             percents.Clear();
-            string stored = storage.UploadFileAsync(WriteFile("async.bin", 70000), percents.Add).Result;
+            string stored = await storage.UploadFileAsync(WriteFile("async.bin", 70000), percents.Add);
             Assert.Equal(File.ReadAllBytes(Path.Combine(Work, "async.bin")), File.ReadAllBytes(stored));
             Assert.Equal(100, percents.Last());
 
@@ -83,7 +84,7 @@ namespace LabData.Tests
         }
 
         [Fact]
-        public void DownloadsIntoFolder()
+        public async Task DownloadsIntoFolder()
         {
             FileStorage storage = new FileStorage(Server.Url);
             string file = WriteFile("down.bin", 150000);
@@ -97,7 +98,7 @@ namespace LabData.Tests
 
             File.WriteAllText(Path.Combine(save, "down.bin"), "old content that is replaced");
             percents.Clear();
-            storage.DownloadFileAsync("down.bin", "", save, percents.Add).Wait();
+            await storage.DownloadFileAsync("down.bin", "", save, percents.Add);
             Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Path.Combine(save, "down.bin")));
             Assert.Equal(100, percents.Last());
         }
