@@ -11,8 +11,6 @@ namespace LabData.Tests
     /// Against the MariaDB that .ci/run starts, with the settings of the shipped config.ini.
     public class DbMySqlTests
     {
-        static readonly string UpdaterDll = Programs.Dll("003_Config/src", "ExperimentUpdater");
-        static readonly string ShippedConfig = File.ReadAllText(Path.Combine(Programs.Root, "003_Config/src/config.ini"));
         static readonly string ConnectionString = new MySqlConnectionStringBuilder
         {
             Server = Key("hostname"), Database = Key("database"), UserID = Key("user"), Password = Key("password")
@@ -25,7 +23,7 @@ namespace LabData.Tests
 
         static string Key(string key)
         {
-            return ShippedConfig.Split('\n').Select(l => l.Trim()).First(l => l.StartsWith(key + "=")).Substring(key.Length + 1);
+            return Programs.ShippedConfig.Split('\n').Select(l => l.Trim()).First(l => l.StartsWith(key + "=")).Substring(key.Length + 1);
         }
 
         static object Scalar(string sql, params object[] values)
@@ -49,11 +47,11 @@ namespace LabData.Tests
 
         (int Exit, string Output) Run(string exp, string opentype = "Temporary", string hostname = null)
         {
-            string config = ShippedConfig.Replace("opentype=Temporary", "opentype=" + opentype);
+            string config = Programs.ShippedConfig.Replace("opentype=Temporary", "opentype=" + opentype);
             if (hostname != null)
                 config = config.Replace("hostname=" + Key("hostname"), "hostname=" + hostname);
             File.WriteAllText(Path.Combine(Work, "config.ini"), config);
-            return Programs.Run(UpdaterDll, Work, "exp", exp);
+            return Programs.Run(Programs.UpdaterDll, Work, "exp", exp);
         }
 
         string JobReport()

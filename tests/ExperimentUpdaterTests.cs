@@ -9,8 +9,6 @@ namespace LabData.Tests
 {
     public class ExperimentUpdaterTests
     {
-        static readonly string UpdaterDll = Programs.Dll("003_Config/src", "ExperimentUpdater");
-        static readonly string ShippedConfig = File.ReadAllText(Path.Combine(Programs.Root, "003_Config/src/config.ini"));
         static readonly DateTime Start = new DateTime(2024, 3, 1, 8, 0, 0);
         readonly string Work = Programs.TempDir();
         readonly string Experiments = Programs.TempDir();
@@ -18,7 +16,7 @@ namespace LabData.Tests
         /// config.ini of the shipped one with dbmode=Fake and rootFolder=Experiments, in the working folder.
         void Config(string guimode = "Application")
         {
-            File.WriteAllText(Path.Combine(Work, "config.ini"), ShippedConfig
+            File.WriteAllText(Path.Combine(Work, "config.ini"), Programs.ShippedConfig
                 .Replace("dbmode=Real", "dbmode=Fake")
                 .Replace("guimode=Application", guimode == null ? "" : "guimode=" + guimode)
                 .Replace("rootFolder=/srv/experiments", "rootFolder=" + Experiments));
@@ -26,7 +24,7 @@ namespace LabData.Tests
 
         (int Exit, string Output) Run(params string[] args)
         {
-            return Programs.Run(UpdaterDll, Work, args);
+            return Programs.Run(Programs.UpdaterDll, Work, args);
         }
 
         [Fact]
@@ -115,7 +113,7 @@ namespace LabData.Tests
         {
             Config("User");
             string exp = ExperimentTree.Write(Experiments, Start);
-            using (var process = Programs.Start(UpdaterDll, Work, "exp", exp))
+            using (var process = Programs.Start(Programs.UpdaterDll, Work, "exp", exp))
             {
                 process.StandardInput.WriteLine();
                 process.StandardInput.WriteLine();

@@ -67,13 +67,12 @@ namespace FileStorageServer
 
         static Message Dispatch(string operation, Message request)
         {
-            string fileName = Header(request, "FileName");
+            string path = Path.Combine(Root, Header(request, "FileAdress") ?? "", Header(request, "FileName") ?? "");
             switch (operation)
             {
                 case "UploadFile":
-                    string stored = Path.Combine(Root, fileName);
                     using (XmlDictionaryReader body = request.GetReaderAtBodyContents())
-                    using (FileStream file = File.Create(stored))
+                    using (FileStream file = File.Create(path))
                     {
                         body.ReadToDescendant("FileByteStream", Ns);
                         byte[] chunk = new byte[64 * 1024];
@@ -81,24 +80,26 @@ namespace FileStorageServer
                         while ((read = body.ReadElementContentAsBase64(chunk, 0, chunk.Length)) > 0)
                             file.Write(chunk, 0, read);
                     }
-                    return Reply(operation, new XElement(XName.Get("UploadResponse", Ns), new XElement(XName.Get("filePath", Ns), stored)));
+                    break;
                 case "DownloadFile":
-                    FileInfo info = new FileInfo(Path.Combine(Root, Header(request, "FileAdress") ?? "", fileName));
+                    FileInfo info = new FileInfo(path);
                     Message download = Message.CreateMessage(Version, Ns + "IFileStorage/DownloadFileResponse", new FileBodyWriter(info));
                     download.Headers.Add(MessageHeader.CreateHeader("FileName", Ns, info.Name));
                     download.Headers.Add(MessageHeader.CreateHeader("Length", Ns, info.Length));
                     return download;
                 case "DeleteFile":
-                    string deleted = Path.Combine(Root, Header(request, "FileAdress") ?? "", fileName);
-                    if (!File.Exists(deleted))
-                        throw new FileNotFoundException("File not found: " + deleted);
-                    File.Delete(deleted);
-                    return Reply(operation, new XElement(XName.Get("UploadResponse", Ns), new XElement(XName.Get("filePath", Ns), deleted)));
+                    if (!File.Exists(path))
+                        throw new FileNotFoundException("File not found: " + path);
+                    File.Delete(path);
+                    break;
                 case "FreeHDDSpace":
                     long free = new DriveInfo(Root).AvailableFreeSpace / (1024 * 1024);
                     return Reply(operation, new XElement(XName.Get("FreeHDDSpaceResponse", Ns), new XElement(XName.Get("FreeHDDSpaceResult", Ns), (int)Math.Min(free, int.MaxValue))));
+                default:
+                    throw new InvalidOperationException("Unknown operation: " + operation);
             }
-            throw new InvalidOperationException("Unknown operation: " + operation);
+            // UploadFile and DeleteFile answer the file's path (UploadResponse)
+            return Reply(operation, new XElement(XName.Get("UploadResponse", Ns), new XElement(XName.Get("filePath", Ns), path)));
         }
 
         static string Header(Message message, string name)
