@@ -138,6 +138,14 @@ namespace LabData.Tests
             Assert.Equal(new[] { "1", "2024-13-01--08-00-00", "3", "notes" }, expSorter.OtherFolders.Select(d => d.Name));
             Assert.Equal(new[] { "1", "3" }, new RoundDirSorter(Experiments).SelectedFolders.Select(d => d.Name));
             Assert.Equal(new[] { "1", "3" }, new TrayDirSorter(Experiments).SelectedFolders.Select(d => d.Name));
+
+            string rounds = Path.Combine(Work, "rounds"), trays = Path.Combine(Work, "trays");
+            foreach (string name in new[] { "2", "9", "10" })
+                Directory.CreateDirectory(Path.Combine(rounds, name));
+            foreach (string name in new[] { "9", "12" })
+                Directory.CreateDirectory(Path.Combine(trays, name));
+            Assert.Equal("10", new RoundDirSorter(rounds).SelectedFolders.Last().Name);
+            Assert.Equal("12", new TrayDirSorter(trays).SelectedFolders.Last().Name);
         }
 
         [Fact]

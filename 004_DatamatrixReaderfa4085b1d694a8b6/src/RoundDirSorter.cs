@@ -11,6 +11,7 @@ namespace ExperimentResults
 			: base(folderToSearch)
 		{
 			Sort(NameChecker);
+			SelectedFolders.Sort((a, b) => int.Parse(a.Name, CultureInfo.InvariantCulture).CompareTo(int.Parse(b.Name, CultureInfo.InvariantCulture)));
 		}
 
 		#endregion

@@ -12,6 +12,7 @@ namespace ExperimentResults
         public TrayDirSorter(string folderToSearch) : base(folderToSearch)
         {
             Sort(NameChecker);
+            SelectedFolders.Sort((a, b) => int.Parse(a.Name, CultureInfo.InvariantCulture).CompareTo(int.Parse(b.Name, CultureInfo.InvariantCulture)));
         }
         // Проверка на удовлетворение критерию сортировки.
         private bool NameChecker(DirectoryInfo dirInfo)
