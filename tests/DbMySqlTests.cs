@@ -39,10 +39,11 @@ namespace LabData.Tests
         }
 
         /// Registers the tray from yesterday on, with a plant mapped to area A1 only.
-        void RegisterTray()
+        int RegisterTray()
         {
             int tray = Convert.ToInt32(Scalar("INSERT INTO tab_tray (tray_barcode, tray_registered_from) VALUES (@p0, @p1); SELECT LAST_INSERT_ID();", Barcode, DateTime.Now.AddDays(-1)));
             Scalar("INSERT INTO tab_plant_mapping (pm_idf_tray, pm_area) VALUES (@p0, 'A1')", tray);
+            return tray;
         }
 
         (int Exit, string Output) Run(string exp, string opentype = "Temporary", string hostname = null)
@@ -92,6 +93,23 @@ namespace LabData.Tests
             Assert.Equal(-2, (sbyte)result.Exit);
             Assert.Contains("DbMySql.LoadTrayInfo -> FAIL: Tray " + Barcode + " is not registered", result.Output);
             Assert.Contains("    Tray dir:1 -> Tray is not registered. Barcode: " + Barcode, JobReport());
+        }
+
+        [Fact]
+        public void RefusedFcMeasureIsReported()
+        {
+            int tray = RegisterTray();
+            Scalar("CREATE TRIGGER refuse_fc_measure BEFORE INSERT ON tab_fc_measure FOR EACH ROW IF NEW.fcm_idf_tray = " + tray + " THEN SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = 'refused'; END IF");
+            try
+            {
+                var result = Run(ExperimentTree.Write(Experiments, Start, Barcode));
+                Assert.Equal(-2, (sbyte)result.Exit);
+                Assert.Contains("      FcDir -> synchro excp: DbMySql.StoreFcMeasure -> Tray '" + Barcode + "' Exception: refused", JobReport());
+            }
+            finally
+            {
+                Scalar("DROP TRIGGER refuse_fc_measure");
+            }
         }
 
         [Fact]

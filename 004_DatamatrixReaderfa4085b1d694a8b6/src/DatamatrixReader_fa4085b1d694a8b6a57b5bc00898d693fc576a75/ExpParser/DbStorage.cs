@@ -16,12 +16,12 @@ namespace ExperimentResults
         {
             byte[] thumbnail = null;
 
-            Image bigImage = Image.FromFile(file);
-            Image smallImage = bigImage.GetThumbnailImage(448, 336, null, IntPtr.Zero);
+            using Image bigImage = Image.FromFile(file);
+            using Image smallImage = bigImage.GetThumbnailImage(448, 336, null, IntPtr.Zero);
             if (smallImage != null)
             {
                 ImageCodecInfo imageEncoder = GetEncoderInfo("image/jpeg");
-                var param = new EncoderParameters(1);
+                using var param = new EncoderParameters(1);
                 var quailty = new EncoderParameter(Encoder.Quality, 80L);
                 param.Param[0] = quailty;
                 using (var mem = new MemoryStream())

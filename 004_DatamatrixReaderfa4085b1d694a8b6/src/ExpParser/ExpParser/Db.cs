@@ -492,7 +492,9 @@ namespace ExperimentResults
             }
             catch (Exception ex)
             {
-                ResultMessage = String.Format("DbMySql.StoreFcMeasure -> Tray '{0}' Exception: {1}", trayInfo.Tray.Barcode, ex.Message);
+                String message = String.Format("DbMySql.StoreFcMeasure -> Tray '{0}' Exception: {1}", trayInfo.Tray.Barcode, ex.Message);
+                ResultMessage = message;
+                throw new Exception(message);
             }
             return recRef;
         }
