@@ -67,7 +67,7 @@ namespace IxneRix
                 if (LAppMode.GuiMode == GuiMode.Silent)
                 {
                     var LHWnd = GetConsoleWindow();
-                    ShowWindow(LHWnd, 0);
+                    ShowWindow(LHWnd, SW_HIDE);
                 }
 
                 LDb = InitializeDb();
