@@ -21,7 +21,6 @@ namespace MelbeVex
         
         public void DownloadFile(string requestFileName, string requestFileAdress, string saveFileAdress, Action<int> progress)
         {
-            string copyTo = saveFileAdress;
             DownloadRequest request = new DownloadRequest();
             request.FileName = requestFileName;
             request.FileAdress = requestFileAdress;
@@ -36,12 +35,12 @@ namespace MelbeVex
                 Directory.CreateDirectory(saveFileAdress);
             }
 
-            if (File.Exists(Path.Combine(copyTo, request.FileName)))
+            if (File.Exists(Path.Combine(saveFileAdress, request.FileName)))
             {
-                File.Delete(Path.Combine(copyTo, request.FileName));
+                File.Delete(Path.Combine(saveFileAdress, request.FileName));
             }
 
-            using (FileStream fs = new FileStream(Path.Combine(copyTo, request.FileName), FileMode.Create, FileAccess.Write))
+            using (FileStream fs = new FileStream(Path.Combine(saveFileAdress, request.FileName), FileMode.Create, FileAccess.Write))
             {
                 int bufferSize = 64 * 1024;
                 byte[] buffer = new byte[bufferSize];
@@ -61,9 +60,8 @@ namespace MelbeVex
 
         public string UploadFile(string filePath, Action<int> progress)
         {
-            string tmpFilePath = filePath;
-            string fileName = Path.GetFileName(tmpFilePath);
-            using (FileStream fileStream = new FileStream(tmpFilePath, FileMode.Open, FileAccess.Read))
+            string fileName = Path.GetFileName(filePath);
+            using (FileStream fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
             {
                 using (StreamWithProgress stream = new StreamWithProgress(fileStream, progress))
                 {
@@ -89,9 +87,8 @@ namespace MelbeVex
 
         public string UploadFile(string filePath)
         {
-            string tmpFilePath = filePath;
-            string fileName = Path.GetFileName(tmpFilePath);
-            using (FileStream fileStream = new FileStream(tmpFilePath, FileMode.Open, FileAccess.Read))
+            string fileName = Path.GetFileName(filePath);
+            using (FileStream fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
             {
                 FileInfo fileInfo = new FileInfo(filePath);
                 FileData myFileData = new FileData();

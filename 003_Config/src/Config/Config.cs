@@ -128,10 +128,7 @@ namespace IxneRix
 
         public override string GetKeyValue(string section, string key)
         {
-            string lSzVysl =  string.Empty;
-            lSzVysl = Ini.IniReadValue(Ruta, section, key);
-            
-            return lSzVysl;
+            return Ini.IniReadValue(Ruta, section, key);
         }
     }
 }

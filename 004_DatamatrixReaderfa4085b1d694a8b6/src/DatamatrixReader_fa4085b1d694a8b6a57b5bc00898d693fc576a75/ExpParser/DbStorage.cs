@@ -81,9 +81,8 @@ namespace ExperimentResults
                 Db.CreateRound(round.StartDate, round.Order, round.Protocol);
             }
             Console.WriteLine(Db.ResultMessage);
-            DateTime stop_date = round.StopDate;
             var end_type = (Db.RoundEndType)Enum.Parse(typeof(Db.RoundEndType), round.EndFlag);
-            Db.FinalizeRound(stop_date, end_type);
+            Db.FinalizeRound(round.StopDate, end_type);
             Console.WriteLine(Db.ResultMessage);
         }
         public bool CheckRound(Round round)

@@ -17,10 +17,9 @@ namespace ExperimentResults
         // Проверка на удовлетворение критерию сортировки.
         private bool NameChecker(DirectoryInfo dirInfo)
         {
-            int result;
             try
             {
-                result = int.Parse(dirInfo.Name, CultureInfo.InvariantCulture);
+                int.Parse(dirInfo.Name, CultureInfo.InvariantCulture);
 
                 return true;
             }

@@ -388,7 +388,7 @@ namespace ExperimentResults
                                         Int32 mapId = (Int32)reader["id"];
                                         String area = (String)reader["area"];
                                         PlantAssignReference plantAssign = new PlantMappingReferenceMySql(mapId, area);
-                                        trayInfo.PlantsMapping.Add(area, (PlantAssignReference)plantAssign);
+                                        trayInfo.PlantsMapping.Add(area, plantAssign);
                                     }
                                 }
                                 catch
@@ -645,8 +645,7 @@ namespace ExperimentResults
             {
                 Int32 errCount = 0;
                 Int32 measureId = ((RecordRefMySql)measureRef).PrimaryKey;
-                String strCmd = procedureName;
-                using (MySqlCommand cmd = new MySqlCommand(strCmd, DbConnection))
+                using (MySqlCommand cmd = new MySqlCommand(procedureName, DbConnection))
                 {
                     cmd.Parameters.AddWithValue("@measureId",  measureId);
                     cmd.Parameters.Add(   "@mappignId", MySqlDbType.Int32);
