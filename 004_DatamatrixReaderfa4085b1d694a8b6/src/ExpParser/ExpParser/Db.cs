@@ -1,6 +1,3 @@
-using Size = System.Drawing.Size;
-using Point = System.Drawing.Point;
-using Rectangle = System.Drawing.Rectangle;
 using System;
 using System.Collections.Generic;
 using MySql.Data.MySqlClient;
