@@ -12,7 +12,7 @@ namespace LabData.Tests
     {
         readonly StorageServer Server;
         readonly string Work = Programs.TempDir();
-        static readonly string UploadFileDll = Programs.Dll("001_UploadFile/src/UploadFile", "UploadFile");
+        static readonly string UploadFileDll = Programs.Dll("UploadFile/src/UploadFile", "UploadFile");
 
         public FileStorageTests(StorageServer server)
         {

@@ -12,8 +12,8 @@ namespace LabData.Tests
         public static readonly string Root = FindRoot();
         // tests/bin/<Configuration>/net10.0/ -> <Configuration>
         static readonly string Configuration = Path.GetFileName(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory)));
-        public static readonly string UpdaterDll = Dll("003_Config/src", "ExperimentUpdater");
-        public static readonly string ShippedConfig = File.ReadAllText(Path.Combine(Root, "003_Config/src/config.ini"));
+        public static readonly string UpdaterDll = Dll("ExperimentUpdater/src", "ExperimentUpdater");
+        public static readonly string ShippedConfig = File.ReadAllText(Path.Combine(Root, "ExperimentUpdater/src/config.ini"));
 
         static string FindRoot()
         {

@@ -4,7 +4,7 @@ using System.IO;
 namespace MelbeVexExample
 {
     /**
-     *  Пример: dotnet run --project 002_PFStorageConnectLibrary/example -- URL FILE SAVE_FOLDER
+     *  Пример: dotnet run --project PFStorageConnectLibrary/example -- URL FILE SAVE_FOLDER
      */
     class Program
     {
